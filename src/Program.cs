@@ -74,7 +74,7 @@ internal Desktop(){
  draft.KeyDown+=delegate(object sender,KeyEventArgs e){ if(e.KeyCode==Keys.Return&&send.Enabled){e.SuppressKeyPress=true;send.PerformClick();} };
  // Closing is cancelled while a session is open so the server can be told it ended. The closing
  // flag stops the second Close() from starting this again.
- timer.Tick+=async delegate{await Poll();}; timer.Start(); FormClosing+=async delegate(object sender,FormClosingEventArgs e){ if(relay!=null){e.Cancel=true;if(!closing){closing=true;Enabled=false;await EndSession();Close();}} };
+ timer.Tick+=async delegate{await Poll();}; timer.Start(); FormClosing+=async delegate(object sender,FormClosingEventArgs e){ if(relay!=null){e.Cancel=true;if(!closing){closing=true;Enabled=false;await EndSession();Enabled=true;Close();}} };
  foreach(Action a in translations)a(); UpdateControls();
 }
 void SavePrefs(){ try{Directory.CreateDirectory(prefDir);File.WriteAllLines(Path.Combine(prefDir,"settings.txt"),new[]{address.Text,en?"en":"vi"});}catch(IOException){}catch(UnauthorizedAccessException){} }

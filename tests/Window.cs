@@ -109,7 +109,7 @@ namespace PriviNo
         internal Dictionary<string, object> Session() { return Tech("session", new { id = Id }); }
 
         // What the stand-in kept of the last answer.
-        internal object Answered(string key) { var answer = (Dictionary<string, object>)Session()["answer"]; return answer == null ? null : answer[key]; }
+        internal object Answered(string key) { var last = (Dictionary<string, object>)Session()["answer"]; return last == null ? null : last[key]; }
 
         // Opens a technician's request and waits for the window to offer Allow.
         internal void Request(string kind, int level = 0, string panel = "", string panelTitle = "", string text = "")

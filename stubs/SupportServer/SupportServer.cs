@@ -115,7 +115,7 @@ namespace PriviNo.Stubs
                     return new { };
                 case "answer":
                     Need(s.Request != null && Convert.ToString(data["key"]) == (string)s.Request["key"], "No open request has that key.");
-                    string kind = (string)s.Request["kind"], image = Convert.ToString(data["image"]);
+                    string kind = (string)s.Request["kind"], image = Convert.ToString(data["image"]), size = Pixels(image);
                     bool approved = (bool)data["approved"];
                     int charged = Convert.ToInt32(data["charged"]);
                     // An approved quote is paid from the linked wallet; without enough coins nothing changes.
@@ -125,12 +125,12 @@ namespace PriviNo.Stubs
                         s.Wallet.Coins -= charged;
                         s.Stage = Convert.ToInt32(s.Request["level"]);
                     }
-                    s.Answer = new Dictionary<string, object> { { "kind", kind }, { "approved", approved }, { "charged", approved ? charged : 0 }, { "payload", data["payload"] }, { "image", Pixels(image) } };
+                    s.Answer = new Dictionary<string, object> { { "kind", kind }, { "approved", approved }, { "charged", approved ? charged : 0 }, { "payload", data["payload"] }, { "image", size } };
                     Log(s, "Request " + kind + (approved ? " approved" : " declined") + (approved && kind == "quote" ? ": level " + s.Stage + ", " + charged + " coins charged." : "."));
                     if (approved && kind == "vision")
                     {
                         s.Image = image;
-                        Log(s, "AI", "Stand-in, no model: received a " + Pixels(image) + " screen image for \"" + s.Request["text"] + "\".");
+                        Log(s, "AI", "Stand-in, no model: received a " + size + " screen image for \"" + s.Request["text"] + "\".");
                     }
                     s.Request = null;
                     return new { };

@@ -38,17 +38,19 @@ namespace PriviNo
                 request.Content = new StringContent(json.Serialize(data), Encoding.UTF8, "application/json");
                 using (var response = await http.SendAsync(request))
                 {
-                    // The body is parsed before the status check; an error reply must carry an
-                    // "error" key.
-                    var body = json.Deserialize<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
+                    // An error reply names its error under an "error" key; one that doesn't, such as a
+                    // redirect or gateway page, is reported by its status.
+                    string reply = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
                     {
-                        string text = Convert.ToString(body["error"]);
+                        object error = null;
+                        try { var failure = json.DeserializeObject(reply) as Dictionary<string, object>; if (failure != null) failure.TryGetValue("error", out error); } catch (ArgumentException) { }
+                        string text = Convert.ToString(error ?? (int)response.StatusCode + " " + response.ReasonPhrase);
                         // HTTP 410 Gone is the signal that the session has ended.
                         if (response.StatusCode == HttpStatusCode.Gone) throw new SessionClosed(text);
                         throw new Exception(text);
                     }
-                    return body;
+                    return json.Deserialize<Dictionary<string, object>>(reply);
                 }
             }
         }
